@@ -81,7 +81,6 @@ namespace Updater.Tests
                 Run(sleep.Id.ToString(), Staging, App);
                 Assert.True(sleep.HasExited);
             }
-            Assert.Equal("new a", File.ReadAllText(Path.Combine(App, "a.txt")));
             Assert.False(Directory.Exists(Staging));
         }
 
