@@ -87,8 +87,8 @@ namespace Updater
 
             // Both lists hold relative paths, so Intersect can match the same file in the two
             // trees.
-            var updateFiles = srcUpdate.GetFiles("*.*", SearchOption.AllDirectories).Select(fi => GetRelativeDirName(srcUpdate.FullName, fi.FullName)).ToArray();
-            var currentFiles = srcNew.GetFiles("*.*", SearchOption.AllDirectories).Select(fi => GetRelativeDirName(srcNew.FullName, fi.FullName)).ToArray();
+            var updateFiles = srcUpdate.GetFiles("*.*", SearchOption.AllDirectories).Select(fi => GetRelativeDirName(updateDir, fi.FullName)).ToArray();
+            var currentFiles = srcNew.GetFiles("*.*", SearchOption.AllDirectories).Select(fi => GetRelativeDirName(destinationDir, fi.FullName)).ToArray();
             // Only files that will be overwritten are opened for writing; if any of them is
             // locked, nothing is copied.
             if (currentFiles.Intersect(updateFiles).Any((f => !CanUse(Path.Combine(destinationDir, f)))))
@@ -127,7 +127,7 @@ namespace Updater
 
         private static string GetRelativeDirName(string parentFolder, string childFolder)
         {
-            return childFolder.Replace(parentFolder, "").TrimStart(Path.DirectorySeparatorChar);
+            return Path.GetRelativePath(parentFolder, childFolder);
         }
 
         private static bool CanUse(string fileName)
