@@ -82,13 +82,13 @@ namespace Updater
 
         private static void CopyUpdate(string updateDir, string destinationDir)
         {
-            var srcNew = new DirectoryInfo(destinationDir);
-            var srcUpdate = new DirectoryInfo(updateDir);
+            var destinationFolder = new DirectoryInfo(destinationDir);
+            var updateFolder = new DirectoryInfo(updateDir);
 
             // Both lists hold relative paths, so Intersect can match the same file in the two
             // trees.
-            var updateFiles = srcUpdate.GetFiles("*.*", SearchOption.AllDirectories).Select(fi => GetRelativeDirName(updateDir, fi.FullName)).ToArray();
-            var currentFiles = srcNew.GetFiles("*.*", SearchOption.AllDirectories).Select(fi => GetRelativeDirName(destinationDir, fi.FullName)).ToArray();
+            var updateFiles = updateFolder.GetFiles("*.*", SearchOption.AllDirectories).Select(fi => GetRelativeDirName(updateDir, fi.FullName)).ToArray();
+            var currentFiles = destinationFolder.GetFiles("*.*", SearchOption.AllDirectories).Select(fi => GetRelativeDirName(destinationDir, fi.FullName)).ToArray();
             // Only files that will be overwritten are opened for writing; if any of them is
             // locked, nothing is copied.
             if (currentFiles.Intersect(updateFiles).Any((f => !CanUse(Path.Combine(destinationDir, f)))))
@@ -96,8 +96,8 @@ namespace Updater
 
             foreach (var file in updateFiles)
             {
-                var dest = Path.Combine(srcNew.FullName, file);
-                var src = Path.Combine(srcUpdate.FullName, file);
+                var dest = Path.Combine(destinationFolder.FullName, file);
+                var src = Path.Combine(updateFolder.FullName, file);
                 if (File.Exists(dest))
                     File.Delete(dest);
                 var directoryName = new FileInfo(dest).DirectoryName;
