@@ -1,7 +1,7 @@
 /*
  * Waits for a process given by its id to exit, copies a staging folder's files into a destination
  * folder, and can then start a program. Main passes the raw arguments to Update. Update polls
- * ProcessIsRun and then calls CopyUpdate. CopyUpdate uses GetRelativeDirName to turn every file
+ * ProcessIsRun and then calls CopyUpdate. CopyUpdate uses GetRelativeFileName to turn every file
  * into a path relative to its root folder, and uses CanUse to test the files it would overwrite
  * before copying anything. Any exception reaches Main's handler, which appends the message and
  * stack trace to update.log in the destination folder.
@@ -87,8 +87,8 @@ namespace Updater
 
             // Both lists hold relative paths, so Intersect can match the same file in the two
             // trees.
-            var updateFiles = updateFolder.GetFiles("*.*", SearchOption.AllDirectories).Select(fi => GetRelativeDirName(updateDir, fi.FullName)).ToArray();
-            var currentFiles = destinationFolder.GetFiles("*.*", SearchOption.AllDirectories).Select(fi => GetRelativeDirName(destinationDir, fi.FullName)).ToArray();
+            var updateFiles = updateFolder.GetFiles("*.*", SearchOption.AllDirectories).Select(fi => GetRelativeFileName(updateDir, fi.FullName)).ToArray();
+            var currentFiles = destinationFolder.GetFiles("*.*", SearchOption.AllDirectories).Select(fi => GetRelativeFileName(destinationDir, fi.FullName)).ToArray();
             // Only files that will be overwritten are opened for writing; if any of them is
             // locked, nothing is copied.
             if (currentFiles.Intersect(updateFiles).Any((f => !CanUse(Path.Combine(destinationDir, f)))))
@@ -125,9 +125,9 @@ namespace Updater
             }
         }
 
-        private static string GetRelativeDirName(string parentFolder, string childFolder)
+        private static string GetRelativeFileName(string parentFolder, string fileName)
         {
-            return Path.GetRelativePath(parentFolder, childFolder);
+            return Path.GetRelativePath(parentFolder, fileName);
         }
 
         private static bool CanUse(string fileName)
