@@ -57,8 +57,7 @@ namespace Updater
             var update = args[1];
             var destination = args[2];
             var run = args.Count > 3 ? args[3] : null;
-            var processIsRun = ProcessIsRun(processid);
-            if (!processIsRun)
+            if (!ProcessIsRun(processid))
             {
                 CopyUpdate(update, destination);
             }
