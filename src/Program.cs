@@ -53,11 +53,11 @@ namespace Updater
             // Arguments are the process id, the staging folder, the destination folder and an
             // optional program to start; int.Parse throws on a non-numeric id, and that error is
             // logged.
-            var processid = int.Parse(args[0]);
+            var processId = int.Parse(args[0]);
             var update = args[1];
             var destination = args[2];
             var run = args.Count > 3 ? args[3] : null;
-            if (!ProcessIsRun(processid))
+            if (!ProcessIsRun(processId))
             {
                 CopyUpdate(update, destination);
             }
@@ -68,10 +68,10 @@ namespace Updater
                 for (int i = 0; i < 5; i++)
                 {
                     Thread.Sleep(i*500);
-                    if (!ProcessIsRun(processid))
+                    if (!ProcessIsRun(processId))
                         break;
                 }
-                if (ProcessIsRun(processid))
+                if (ProcessIsRun(processId))
                     throw new Exception("Process still started");
                 CopyUpdate(update, destination);
             }
