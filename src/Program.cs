@@ -90,7 +90,7 @@ namespace Updater
             var currentFiles = destinationFolder.GetFiles("*.*", SearchOption.AllDirectories).Select(fi => GetRelativeFileName(destinationDir, fi.FullName)).ToArray();
             // Only files that will be overwritten are opened for writing; if any of them is
             // locked, nothing is copied.
-            if (currentFiles.Intersect(updateFiles).Any((f => !CanUse(Path.Combine(destinationDir, f)))))
+            if (currentFiles.Intersect(updateFiles).Any(f => !CanUse(Path.Combine(destinationDir, f))))
                 throw new AccessViolationException();
 
             foreach (var file in updateFiles)
