@@ -133,8 +133,8 @@ namespace Updater
         {
             try
             {
-                using (var sr = File.OpenWrite(fileName))
-                    sr.Close();
+                using (var fs = File.OpenWrite(fileName))
+                    fs.Close();
             }
             catch (Exception)
             {
